@@ -34,6 +34,31 @@ namespace LetsTalkRemote
         [PreserveSig] int IsCurrent();
     }
 
+    [ComImport, Guid("ae02eedb-c735-4690-8d52-5a8dc20213aa"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IDXGIOutput
+    {
+        /// <summary>
+        /// Placeholders keep GetDesc at its native vtable slot; do not remove them.
+        /// </summary>
+        void SetPrivateData_(); void SetPrivateDataInterface_(); void GetPrivateData_(); void GetParent_();
+        void GetDesc(out DXGI_OUTPUT_DESC pDesc);
+    }
+
+    [ComImport, Guid("00cddea8-939b-4b83-a340-a685226666cc"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IDXGIOutput1
+    {
+        /// <summary>
+        /// Placeholders for the IDXGIObject, IDXGIOutput and IDXGIOutput1 methods ahead of
+        /// DuplicateOutput; only the slot count matters, so do not remove or reorder them.
+        /// </summary>
+        void SetPrivateData_(); void SetPrivateDataInterface_(); void GetPrivateData_(); void GetParent_();
+        void GetDesc_(); void GetDisplayModeList_(); void FindClosestMatchingMode_(); void WaitForVBlank_();
+        void TakeOwnership_(); void ReleaseOwnership_(); void GetGammaControlCapabilities_(); void SetGammaControl_();
+        void GetGammaControl_(); void SetDisplaySurface_(); void GetDisplaySurfaceData_(); void GetFrameStatistics_();
+        void GetDisplayModeList1_(); void FindClosestMatchingMode1_(); void GetDisplaySurfaceData1_();
+        [PreserveSig] int DuplicateOutput(IntPtr pDevice, out IDXGIOutputDuplication ppOutputDuplication);
+    }
+
     [ComImport, Guid("191cfac3-a341-470d-b26e-a864f428319c"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IDXGIOutputDuplication
     {
@@ -72,6 +97,27 @@ namespace LetsTalkRemote
 
         [DllImport("dxgi.dll")]
         public static extern int CreateDXGIFactory1(ref Guid riid, out IDXGIFactory1 ppFactory);
+    }
+
+    /// <summary>
+    /// Calls into native COM objects that have no interface declared here, by vtable slot.
+    /// </summary>
+    public static class VTable
+    {
+        public static T Get<T>(IntPtr comObject, int slot)
+        {
+            IntPtr vtbl = Marshal.ReadIntPtr(comObject);
+            return Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(vtbl, slot * IntPtr.Size));
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int CreateTexture2DFn(IntPtr device, ref D3D11_TEXTURE2D_DESC desc, IntPtr initialData, out IntPtr texture);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void CopyResourceFn(IntPtr context, IntPtr destination, IntPtr source);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int MapFn(IntPtr context, IntPtr resource, uint subresource, uint mapType, uint mapFlags, out D3D11_MAPPED_SUBRESOURCE mapped);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void UnmapFn(IntPtr context, IntPtr resource, uint subresource);
     }
 
     // ---------------- DXGI Desktop Duplication ----------------
@@ -390,4 +436,25 @@ namespace LetsTalkRemote
     public struct DXGI_OUTDUPL_MOVE_RECT { public POINT_ SourcePoint; public RECT_ DestinationRect; }
 
     public struct DXGI_OUTDUPL_POINTER_POSITION { public POINT_ Position; public int Visible; }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct DXGI_OUTPUT_DESC
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
+        public RECT_ DesktopCoordinates; public int AttachedToDesktop; public int Rotation; public IntPtr Monitor;
+    }
+
+    public struct DXGI_OUTDUPL_FRAME_INFO
+    {
+        public long LastPresentTime; public long LastMouseUpdateTime; public uint AccumulatedFrames;
+        public int RectsCoalesced; public int ProtectedContentMaskedOut; public DXGI_OUTDUPL_POINTER_POSITION PointerPosition;
+        public uint TotalMetadataBufferSize; public uint PointerShapeBufferSize;
+    }
+
+    public struct D3D11_TEXTURE2D_DESC
+    {
+        public uint Width; public uint Height; public uint MipLevels; public uint ArraySize; public uint Format;
+        public uint SampleCount; public uint SampleQuality; public uint Usage; public uint BindFlags;
+        public uint CPUAccessFlags; public uint MiscFlags;
+    }
 }
