@@ -36,12 +36,12 @@ static const IID iids[KINDS][2] = {
 static const IID iid_unknown = {0, 0, 0, {0xc0, 0, 0, 0, 0, 0, 0, 0x46}};
 static void *vtables[KINDS][SLOTS];
 
-/* Every object starts with its vtable pointer. Outputs and textures use x, y, w, h; a
+/* Every object starts with its vtable pointer. An output has its left edge x and size w, h; a texture w, h; a
    duplication holds its output's number and size, the last image delivered and its dirty rects. */
 typedef struct {
     void **vtbl;
     int kind, refs, held, rect_count;
-    int32_t x, y, w, h;
+    int32_t x, w, h;
     unsigned index;
     uint8_t *pixels, *mapped;
     RECT *rects;
