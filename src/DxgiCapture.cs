@@ -162,7 +162,7 @@ namespace LetsTalkRemote
         public static DxgiCapture TryCreate(int monitorIndex)
         {
             var c = new DxgiCapture();
-            if (!c.Init(monitorIndex)) return null;
+            if (!c.Init(monitorIndex)) { c.Dispose(); return null; }
             return c;
         }
 

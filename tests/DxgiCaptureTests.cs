@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 
@@ -16,6 +17,9 @@ namespace LetsTalkRemote.Tests
         static readonly Rectangle band = new Rectangle(5, 10, 15, 5);
         static int Gradient(int x, int y) { return x * 0x60000 + y * 0x800 + 0x40; }
         static int Banded(int x, int y) { return band.Contains(x, y) ? 0xFFFF00 : Gradient(x, y); }
+
+        // The count of devices and immediate contexts not yet released, kept by the d3d11.dll copy of the stand-in.
+        [DllImport("d3d11.dll")] static extern int StubLiveDevices();
 
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
@@ -75,8 +79,11 @@ namespace LetsTalkRemote.Tests
             using (var fallback = DxgiCapture.TryCreate(5))
                 Assert.Equal(new[] { 0, 0, W, H }, new[] { fallback.OriginX, fallback.OriginY, fallback.Width, fallback.Height });
 
+            // With no output, Init fails after creating the device, which is released again.
             Environment.SetEnvironmentVariable("STUB_DXGI_DESKTOP", null);
+            int live = StubLiveDevices();
             Assert.Null(DxgiCapture.TryCreate(0));
+            Assert.Equal(live, StubLiveDevices());
         }
 
         [Fact]

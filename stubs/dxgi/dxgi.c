@@ -35,6 +35,7 @@ static const IID iids[KINDS][2] = {
 };
 static const IID iid_unknown = {0, 0, 0, {0xc0, 0, 0, 0, 0, 0, 0, 0x46}};
 static void *vtables[KINDS][SLOTS];
+static int live[KINDS]; /* objects not yet freed, by kind */
 
 /* Every object starts with its vtable pointer. An output has its left edge x and size w, h; a texture w, h; a
    duplication holds its output's number and size, the last image delivered and its dirty rects. */
@@ -53,6 +54,7 @@ static Obj *make(int kind)
     o->vtbl = vtables[kind];
     o->kind = kind;
     o->refs = 1;
+    __atomic_add_fetch(&live[kind], 1, __ATOMIC_SEQ_CST);
     return o;
 }
 
@@ -71,7 +73,7 @@ static uint32_t AddRef(Obj *o) { return __atomic_add_fetch(&o->refs, 1, __ATOMIC
 static uint32_t Release(Obj *o)
 {
     int left = __atomic_sub_fetch(&o->refs, 1, __ATOMIC_SEQ_CST);
-    if (left == 0) { free(o->pixels); free(o->mapped); free(o->rects); free(o); }
+    if (left == 0) { __atomic_sub_fetch(&live[o->kind], 1, __ATOMIC_SEQ_CST); free(o->pixels); free(o->mapped); free(o->rects); free(o); }
     return left;
 }
 
@@ -314,3 +316,6 @@ HRESULT CreateDXGIFactory1(const IID *riid, void **factory)
     Release(f);
     return hr;
 }
+
+/* Not part of DXGI: how many devices and immediate contexts are still alive, so tests can see them released. */
+int StubLiveDevices(void) { return live[DEVICE] + live[CONTEXT]; }
